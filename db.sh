@@ -1,0 +1,7 @@
+#!/bin/sh
+# Starts the machine's PostgreSQL 15 and creates the database "backend".
+set -e
+[ -x /usr/lib/postgresql/15/bin/postgres ] || { apt-get update && apt-get install -y postgresql; }
+pg_ctlcluster 15 main start 2>/dev/null || true
+su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
+su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='backend'\"" | grep -q 1 || su postgres -c "createdb backend"
