@@ -223,7 +223,7 @@ namespace Rendanix.Notification.Service
         [HttpPost]
         public virtual async Task<bool> SetStatusAsync(SetStatusNoticeRequest request, CancellationToken cancellationToken = default)
         {
-            if (!Enum.IsDefined(typeof(BaseStatus), request.Status))
+            if (!Enum.IsDefined(typeof(NoticeStatus), request.Status))
             {
                 throw Oops.Oh(ErrorCode.D3016);
             }
@@ -273,7 +273,7 @@ namespace Rendanix.Notification.Service
             }
             if (result != null && result.SyncStatus == SyncStatus.Succeed && !string.IsNullOrWhiteSpace(request.ResultEventId))
             {
-                await _serviceProvider.GetService<ICapPublisher>()?.PublishAsync(request.ResultEventId, result, null, cancellationToken);
+                await _serviceProvider.GetService<ICapPublisher>()?.PublishAsync(request.ResultEventId, result, (string)null, cancellationToken);
                 return true;
             }
 
