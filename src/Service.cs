@@ -21,15 +21,17 @@ namespace Rendanix.Service
     /// </summary>
     public class UserManager : IUserManager
     {
-        public long UserId => long.TryParse(Claim("UserId"), out var id) ? id : 0;
+        public long UserId => Number("UserId");
 
         public string RealName => Claim("RealName");
 
-        public long OrgId => long.TryParse(Claim("OrgId"), out var id) ? id : 0;
+        public long OrgId => Number("OrgId");
 
         public bool SuperAdmin => Claim("SuperAdmin") == "true";
 
         private static string Claim(string type) => App.User.FindFirst(type)?.Value;
+
+        private static long Number(string type) => long.TryParse(Claim(type), out var value) ? value : 0;
     }
 
     /// <summary>

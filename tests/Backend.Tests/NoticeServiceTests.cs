@@ -14,9 +14,9 @@ namespace Backend.Tests
     {
         private readonly string _title = Guid.NewGuid().ToString("N");
 
-        private async Task<string> Call(int userId, string action, object body = null, string method = "POST")
+        private async Task<string> Call(int userId, string action, object body = null, string method = null)
         {
-            var request = new HttpRequestMessage(new(body == null && method == "POST" ? "GET" : method), "api/notif/NoticeService/" + action);
+            var request = new HttpRequestMessage(new(method ?? (body == null ? "GET" : "POST")), "api/notif/NoticeService/" + action);
             request.Content = JsonContent.Create(body);
             request.Headers.Add("X-User-UserId", userId.ToString());
             request.Headers.Add("X-User-SuperAdmin", userId == 9 ? "true" : "false");
