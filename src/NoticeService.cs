@@ -193,6 +193,7 @@ namespace Rendanix.Notification.Service
                     userIds.AddRange(user);
                 }
             }
+            userIds = userIds.Distinct().ToList();
             //公告人员先删除
             if (await _noticeUserRepository.DeleteAsync(u => u.NoticeId == notice.Id, cancellationToken))
             {
