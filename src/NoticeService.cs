@@ -172,15 +172,12 @@ namespace Rendanix.Notification.Service
             //接收人范围
             if (request.RecipientScopes.HasVal())
             {
-                if (request.RecipientScopes.HasVal())
+                foreach (var item in request.RecipientScopes)
                 {
-                    foreach (var item in request.RecipientScopes)
+                    var users = await _userClient.GetUserIdsAsync(item, cancellationToken);
+                    if (users.HasVal())
                     {
-                        var users = await _userClient.GetUserIdsAsync(item, cancellationToken);
-                        if (users.HasVal())
-                        {
-                            userIds.AddRange(users);
-                        }
+                        userIds.AddRange(users);
                     }
                 }
             }
