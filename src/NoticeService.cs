@@ -72,13 +72,12 @@ namespace Rendanix.Notification.Service
         [ApiDescriptionSettings(Name = "page")]
         public virtual async Task<IPagedList<NoticeItemResponse>> PageAsync([FromQuery] PageNoticeRequest request, CancellationToken cancellationToken = default)
         {
-            var result = await _repository.AsQueryable()
+            return await _repository.AsQueryable()
                 .WhereIF(!string.IsNullOrWhiteSpace(request.Title), u => u.Title.Contains(request.Title.Trim()))
                 .WhereIF(request.Type > 0, u => u.Type == request.Type)
                 .WhereIF(_userManager != null && !_userManager.SuperAdmin, u => u.CreateBy == _userManager.UserId)
                 .OrderBuilder(request, "", "Id", true)
                 .ToPagedListAsync<Notice, NoticeItemResponse>(request, cancellationToken);
-            return result;
         }
 
         /// <summary>
@@ -90,14 +89,13 @@ namespace Rendanix.Notification.Service
         [DisplayName("获取系统通知公告列表")]
         public virtual async Task<IEnumerable<NoticeItemResponse>> GetListAsync([FromQuery] ListNoticeRequest request, CancellationToken cancellationToken = default)
         {
-            var list = await _repository.AsQueryable()
+            return await _repository.AsQueryable()
                 .WhereIF(!string.IsNullOrWhiteSpace(request.Title), u => u.Title.Contains(request.Title.Trim()))
                 .WhereIF(request.Type > 0, u => u.Type == request.Type)
                 .WhereIF(_userManager != null && !_userManager.SuperAdmin, u => u.CreateBy == _userManager.UserId)
                 .OrderByDescending(x => x.ModifyTime)
                 .Select<NoticeItemResponse>()
                 .ToListAsync(cancellationToken);
-            return list;
         }
         
         /// <summary>
@@ -324,12 +322,11 @@ namespace Rendanix.Notification.Service
         [DisplayName("获取接收的通知公告")]
         public async Task<IPagedList<NoticeUserItemResponse>> GetPageReceivedAsync([FromQuery] PageNoticeUserRequest request, CancellationToken cancellationToken = default)
         {
-            var result = await _noticeUserRepository.AsQueryable().Includes(u=>u.Notice).Where(u=>u.UserId==_userManager.UserId)
+            return await _noticeUserRepository.AsQueryable().Includes(u=>u.Notice).Where(u=>u.UserId==_userManager.UserId)
                 .WhereIF(!string.IsNullOrWhiteSpace(request.Title), u => u.Notice.Title.Contains(request.Title.Trim()))
                 .WhereIF(request.Type > 0, u => u.Notice.Type == request.Type)
                 .OrderBy(u => u.Notice.CreateTime, OrderByType.Desc)
                 .ToPagedListAsync<NoticeUser, NoticeUserItemResponse>(request, cancellationToken);
-            return result;
         }
 
         /// <summary>
